@@ -61,6 +61,7 @@ namespace Oblelin.PPSelection
 
 		protected override void Cleanup()
 		{
+			CoreUtils.Destroy(m_material);
 		}
 	}
 }
