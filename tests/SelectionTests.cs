@@ -104,6 +104,7 @@ namespace Oblelin.PPSelection.Tests
 		{
 			var outline = new Outline();
 			Outline.Enabled = false;
+			Assert.False(Outline.Enabled);
 			Assert.Empty(Frame(outline).commands);
 		}
 
