@@ -24,16 +24,19 @@ SelectableObject[] objects = { Build("Cube"), Build("Sphere") };
 Frame(selectionPass);
 var draw = (FullScreenDraw)Frame(outline).commands[2];
 
-// The GPU's part: the renderer of each object covers a square, left or right, in its _ObjectId.
-for (int i = 0; i < 200; i++)
+// The GPU's part: each object's renderer fills a square, left or right, with its _ObjectId.
+for (int o = 0; o < objects.Length; o++)
 {
-	if (i % 10 is > 1 and < 8 && i / 20 is > 1 and < 8)
+	var properties = new MaterialPropertyBlock();
+	objects[o].GetComponentsInChildren<Renderer>()[0].GetPropertyBlock(properties);
+	Vector4 id = properties.GetVector(Shader.PropertyToID("_ObjectId"));
+	Color32 pixel = new Color(id.x, id.y, id.z, id.w);
+	for (int i = 0; i < 200; i++)
 	{
-		var properties = new MaterialPropertyBlock();
-		objects[i % 20 / 10].GetComponentsInChildren<Renderer>()[0].GetPropertyBlock(properties);
-		Vector4 id = properties.GetVector(Shader.PropertyToID("_ObjectId"));
-		Color32 pixel = new Color(id.x, id.y, id.z, id.w);
-		new[] { pixel.r, pixel.g, pixel.b, pixel.a }.CopyTo(texture.pixels, i * 4);
+		if (i % 20 - o * 10 is > 1 and < 8 && i / 20 is > 1 and < 8)
+		{
+			new[] { pixel.r, pixel.g, pixel.b, pixel.a }.CopyTo(texture.pixels, i * 4);
+		}
 	}
 }
 
