@@ -25,13 +25,13 @@ namespace Oblelin.PPSelection
 			set => s_instance.enabled = value;
 		}
 
-		[UnityEngine.SerializeField] private LayerMask m_outlineLayer = 0;
-		[UnityEngine.SerializeField, ColorUsage(false, true)] private Color m_outlineColor = Color.black;
+		[SerializeField] private LayerMask m_outlineLayer = 0;
+		[SerializeField, ColorUsage(false, true)] private Color m_outlineColor = Color.black;
 
-		[UnityEngine.SerializeField] private float m_threshold = 1f;
+		[SerializeField] private float m_threshold = 1f;
 
-		[UnityEngine.HideInInspector, UnityEngine.SerializeField]
-		private UnityEngine.Shader outlineShader;
+		[HideInInspector, SerializeField]
+		private Shader outlineShader;
 
 		private static Outline s_instance;
 
@@ -56,7 +56,7 @@ namespace Oblelin.PPSelection
 			// matched when the resolution changes.
 			m_outlineBuffer = RTHandles.Alloc(Vector2.one, TextureXR.slices,
 				dimension: TextureXR.dimension,
-				colorFormat: UnityEngine.Experimental.Rendering.GraphicsFormat.B10G11R11_UFloatPack32,
+				colorFormat: GraphicsFormat.B10G11R11_UFloatPack32,
 				useDynamicScale: true,
 				name: "Outline Buffer"
 			);
