@@ -71,14 +71,14 @@ namespace Oblelin.PPSelection
 			Graphics.ExecuteCommandBuffer(m_buffer);
 		}
 
-		private void Callback(AsyncGPUReadbackRequest obj)
+		private void Callback(AsyncGPUReadbackRequest request)
 		{
-			if (obj.hasError)
+			if (request.hasError)
 			{
 				return;
 			}
 
-			NativeArray<byte> values = obj.GetData<byte>();
+			NativeArray<byte> values = request.GetData<byte>();
 			// Assumes four bytes per pixel in RGBA order, converted back to a Color that becomes
 			// the same Color32 key.
 			Color color = new Color(values[0] / 255f, values[1] / 255f, values[2] / 255f, values[3] / 255f);
