@@ -29,8 +29,7 @@ namespace Oblelin.PPSelection
 
 		public static void RegisterObject(Color color, SelectableObject target)
 		{
-			Color32 key = color;
-			s_objectsMap.Add(key, new WeakReference<SelectableObject>(target));
+			s_objectsMap.Add(color, new WeakReference<SelectableObject>(target));
 		}
 		
 		public static void UnregisterObject(Color color)
