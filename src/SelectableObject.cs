@@ -38,7 +38,7 @@ namespace Oblelin.PPSelection
 		
 		void Awake()
 		{
-			int instanceID = this.GetInstanceID();
+			int instanceID = GetInstanceID();
 			const float DIVIDER = 1f / 255f;
 
 			// Each byte of the instance ID becomes one channel, from low byte into red to high
